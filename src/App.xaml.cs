@@ -151,9 +151,7 @@ namespace Zalmevan.ContentHub.Shell
 
             // The constructor that takes a context skips verification; the parameterless one
             // verifies here.
-            VerifiedShellContext context = _verifiedContext.HasValue
-                ? _verifiedContext.GetValueOrDefault()
-                : ShellHardening.VerifyAndInitialize(true);
+            VerifiedShellContext context = _verifiedContext ?? ShellHardening.VerifyAndInitialize(true);
 
             _mainWindow = new MainWindow(context);
             MainWindow = _mainWindow;
